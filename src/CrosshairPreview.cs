@@ -17,7 +17,7 @@ internal sealed class CrosshairPreview : Control
         if (Settings==null) return;
         using (var bitmap=new Bitmap(161,161)) {
             using (var buffer=Graphics.FromImage(bitmap)) CrosshairOverlay.Draw(buffer,new Point(80,80),Settings);
-            var matrix=new ColorMatrix { Matrix33=Settings.Opacity/100.0f };
+            var matrix=new System.Drawing.Imaging.ColorMatrix { Matrix33=Settings.Opacity/100.0f };
             using (var attributes=new ImageAttributes()) {
                 attributes.SetColorMatrix(matrix);
                 e.Graphics.DrawImage(bitmap,new Rectangle(Width/2-80,Height/2-80,161,161),0,0,161,161,GraphicsUnit.Pixel,attributes);

@@ -1635,7 +1635,7 @@ internal sealed class MainForm : Form
     private void InitializeSubscription()
     {
         ToolStripMenuItem item=new("Подписка");
-        item.Click+=(_,_)=>{using Form form=Licensing.Window(false);form.ShowDialog(this);};
+        item.Click+=(_,_)=>{using Form form=Licensing.Window(false, null);form.ShowDialog(this);};
         tray.ContextMenuStrip!.Items.Insert(1,item);
         System.Windows.Forms.Timer timer=new(){Interval=30000};
         timer.Tick+=(_,_)=>{string error; if(Licensing.Load(out error)) return; timer.Stop(); enabled.Checked=false; crosshairEnabled.Checked=false; MessageBox.Show(this,error,"Подписка Calvino",MessageBoxButtons.OK,MessageBoxIcon.Warning); exitRequested=true; Close();};
