@@ -104,12 +104,7 @@ internal sealed class BlueChoice : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        GradientTheme.PaintSurface(this, e);
-        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        using (GraphicsPath path = SoftStyle.RoundedPath(new(0, 0, Width - 1, Height - 1), Math.Min(12, Height - 1)))
-        using (SolidBrush fill = new(BackColor))
-        using (Pen border = new(Color.FromArgb(49, 104, 139)))
-        { e.Graphics.FillPath(fill, path); e.Graphics.DrawPath(border, path); }
+        SoftStyle.PaintBox(this, e, 12);
         string text = selectedIndex >= 0 && selectedIndex < Items.Count ? Items[selectedIndex].ToString() : string.Empty;
         TextRenderer.DrawText(e.Graphics, text, Font, new Rectangle(10, 0, Math.Max(1, Width - 36), Height), ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
         using Pen chevron = new(GradientTheme.Accent, 2);
@@ -202,12 +197,7 @@ internal sealed class BlueNumber : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        GradientTheme.PaintSurface(this, e);
-        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        using (GraphicsPath path = SoftStyle.RoundedPath(new(0, 0, Width - 1, Height - 1), Math.Min(10, Height - 1)))
-        using (SolidBrush fill = new(BackColor))
-        using (Pen border = new(Color.FromArgb(49, 104, 139)))
-        { e.Graphics.FillPath(fill, path); e.Graphics.DrawPath(border, path); }
+        SoftStyle.PaintBox(this, e, 10);
         using SolidBrush arrow = new(GradientTheme.Accent);
         int x = Width - ArrowWidth / 2 - 2, y = Height / 2;
         e.Graphics.FillPolygon(arrow, new Point[] { new(x - 5, y - 3), new(x + 5, y - 3), new(x, y - 8) });

@@ -3,6 +3,7 @@
  * rounded controls, the window gradient, and soft corners drawn over a control's own paint. Corners
  * are painted, never clipped with a Region, so text boxes and buttons keep their full area.
  */
+using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -50,6 +51,20 @@ internal static class SoftStyle
         path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90); path.AddArc(bounds.Left, bounds.Bottom - diameter, diameter, diameter, 90, 90);
         path.CloseFigure();
         return path;
+    }
+
+    /// <summary>
+    /// Paints the control as a rounded box of its BackColor with a blue border, on its parent's
+    /// surface.
+    /// </summary>
+    public static void PaintBox(Control control, PaintEventArgs e, int diameter)
+    {
+        GradientTheme.PaintSurface(control, e);
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+        using GraphicsPath path = RoundedPath(new(0, 0, control.Width - 1, control.Height - 1), Math.Min(diameter, control.Height - 1));
+        using SolidBrush fill = new(control.BackColor);
+        using Pen border = new(Color.FromArgb(49, 104, 139));
+        e.Graphics.FillPath(fill, path); e.Graphics.DrawPath(border, path);
     }
 
     public static void Round(Control control)
