@@ -39,12 +39,12 @@ public class JobTests
             if (key.GetValue("MachineGuid") is null) key.SetValue("MachineGuid", Guid.NewGuid().ToString());
         using Form window = Licensing.Window(true, error);
         window.Show(); Application.DoEvents();
-        TextBox key2 = window.Controls[0].Controls.OfType<TextBox>().Single();
+        TextBox keyBox = window.Controls[0].Controls.OfType<TextBox>().Single();
         Button action = (Button)window.AcceptButton;
         Label info = window.Controls[0].Controls.OfType<Label>().First(label => label.Text == error);
-        key2.Text = "CALVINO-123"; action.PerformClick();
+        keyBox.Text = "CALVINO-123"; action.PerformClick();
         Assert.Equal("Проверьте формат ключа CALVINO-.", info.Text);
-        key2.Text = "CALVINO-0000000A-0000000B-0000000C-0000000D-0000000E"; action.PerformClick();
+        keyBox.Text = "CALVINO-0000000A-0000000B-0000000C-0000000D-0000000E"; action.PerformClick();
         WaitFor(() => action.Enabled);
         Assert.Equal("Ключ не найден.", info.Text);
         Assert.Equal(DialogResult.None, window.DialogResult);
