@@ -40,7 +40,7 @@ internal sealed class CrosshairColorPicker : Form
         }
         Hex.TextChanged += (_, _) => FromHex();
         ApplyButton.Click += (_, _) => { DialogResult = DialogResult.OK; Close(); };
-        Hex.Text = "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
+        Hex.Text = HexOf(color);
         AcceptButton = ApplyButton;
     }
 
@@ -48,11 +48,11 @@ internal sealed class CrosshairColorPicker : Form
     {
         ApplyButton.Enabled = Regex.IsMatch(Hex.Text, "^#[0-9A-Fa-f]{6}$");
         if (!ApplyButton.Enabled || syncing) return;
-        int rgb = int.Parse(Hex.Text.Substring(1), NumberStyles.HexNumber);
+        Color color = Color.FromArgb(255, Color.FromArgb(int.Parse(Hex.Text.Substring(1), NumberStyles.HexNumber)));
         syncing = true;
-        Red.Value = rgb >> 16 & 255; Green.Value = rgb >> 8 & 255; Blue.Value = rgb & 255;
+        Red.Value = color.R; Green.Value = color.G; Blue.Value = color.B;
         syncing = false;
-        Preview(Color.FromArgb(rgb >> 16 & 255, rgb >> 8 & 255, rgb & 255));
+        Preview(color);
     }
 
     private void FromNumbers()
@@ -60,10 +60,12 @@ internal sealed class CrosshairColorPicker : Form
         if (syncing) return;
         Color color = Color.FromArgb(Red.Value, Green.Value, Blue.Value);
         syncing = true;
-        Hex.Text = "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
+        Hex.Text = HexOf(color);
         syncing = false;
         Preview(color);
     }
+
+    private static string HexOf(Color color) => "#" + color.R.ToString("X2") + color.G.ToString("X2") + color.B.ToString("X2");
 
     private void Preview(Color color) { SelectedColor = color; swatch.SelectedColor = color; }
 }
