@@ -80,8 +80,9 @@ internal sealed class CrosshairOverlay : Form {
     internal int ExtendedStyle { get { return CreateParams.ExStyle; } }
     /// <summary>
     /// Pumps messages after Show so the window exists, then reads the extended style (slot -20) and
-    /// the two message replies. The layered alpha must be within 1 of Opacity*255/100, so 86 gives
-    /// 219.3 and accepts 219.
+    /// the two message replies. The colour key flag must be set; below 100 percent the alpha flag
+    /// too, with the layered alpha within 1 of Opacity*255/100, so 86 gives 219.3 and accepts 219.
+    /// At 100 percent the form sets the colour key alone.
     /// </summary>
     internal void TestLiveWindow() {
         Show(); Application.DoEvents();
@@ -91,7 +92,7 @@ internal sealed class CrosshairOverlay : Form {
             throw new Exception("live overlay input transparency");
         uint key, flags; byte alpha;
         if (!GetLayeredWindowAttributes(Handle, out key, out alpha, out flags)
-            || (flags & (0x2 | 0x1)) != (0x2 | 0x1) || Math.Abs(alpha - settings.Opacity * 255 / 100.0) > 1)
+            || (flags & 0x1) == 0 || settings.Opacity < 100 && ((flags & 0x2) == 0 || Math.Abs(alpha - settings.Opacity * 255 / 100.0) > 1))
             throw new Exception("live layered transparency");
         Close();
     }

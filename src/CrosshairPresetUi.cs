@@ -220,10 +220,11 @@ internal sealed class PresetScrollBar : Control
     int currentValue, dragOffset;
     bool dragging;
     /// <summary>
-    /// Records the thumb rectangle that the current Region was built for, so the region is rebuilt
-    /// only when the thumb moves or resizes.
+    /// Records the thumb rectangle and the bar size that the current Region was built for, so the
+    /// region is rebuilt only when the thumb or the bar moves or resizes.
     /// </summary>
     Rectangle thumbRegionBounds;
+    Size regionSize;
     public int Value { get { return currentValue; } set {
         int next=Math.Max(0,Math.Min(Maximum,value));
         if(currentValue==next) return;
@@ -253,9 +254,9 @@ internal sealed class PresetScrollBar : Control
             int width=Math.Min(Width-8,thumbHeight);
             path.AddArc(4,thumbY,width,width,180,180); path.AddArc(4,thumbY+thumbHeight-width,width,width,0,180); path.CloseFigure();
             var shapeBounds=new Rectangle(4,thumbY,Width-8,thumbHeight);
-            // Region becomes the thumb shape widened by a 2-pixel pen, so painting and hit-testing
-            // are confined to the thumb and a thin margin around it.
-            if(shapeBounds!=thumbRegionBounds) {
+            // Region becomes the thumb shape widened by a 2-pixel pen joined with the track, so a
+            // press above or below the thumb still reaches OnMouseDown and pages the list.
+            if(shapeBounds!=thumbRegionBounds || Size!=regionSize) {
                 Region oldRegion=Region;
                 var expandedRegion=new Region(path);
                 using(var expandedPath=(GraphicsPath)path.Clone())
@@ -264,9 +265,10 @@ internal sealed class PresetScrollBar : Control
                     expandedPath.Widen(outline);
                     expandedRegion.Union(expandedPath);
                 }
+                expandedRegion.Union(new Rectangle(0,2,Width,trackHeight));
                 Region=expandedRegion;
                 if(oldRegion!=null) oldRegion.Dispose();
-                thumbRegionBounds=shapeBounds;
+                thumbRegionBounds=shapeBounds; regionSize=Size;
             }
             e.Graphics.FillPath(fill,path);
         }

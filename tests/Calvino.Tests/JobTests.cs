@@ -127,6 +127,12 @@ public class JobTests
         string folder = Folder();
         new CrosshairSettings().Save(Path.Combine(folder, "crosshair.txt"));
         MainForm.TestPresetLibrary(folder);
+
+        using MainForm form = new(false, folder);
+        form.Show(); Get<TabControl>(form, "navigationTabs").SelectedIndex = 2; form.ClientSize = new(1120, 840); Application.DoEvents();
+        PresetScrollBar bar = Get<PresetScrollBar>(Get<PresetGrid>(form, "presetList"), "scrollBar");
+        bar.Refresh();
+        Assert.True(bar.Maximum > 0 && bar.Region.IsVisible(bar.Width / 2, bar.Height - 10), "a press on the track below the thumb must reach the bar");
     }
 
     [Fact]
