@@ -221,7 +221,7 @@ internal sealed class PresetScrollBar : Control
     bool dragging;
     /// <summary>
     /// Records the thumb rectangle and the bar size that the current Region was built for, so the
-    /// region is rebuilt only when the thumb or the bar moves or resizes.
+    /// region is rebuilt only when the thumb moves or resizes or the bar resizes.
     /// </summary>
     Rectangle thumbRegionBounds;
     Size regionSize;
