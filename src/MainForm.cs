@@ -108,24 +108,24 @@ internal sealed class MainForm : Form
         using (Image source = Image.FromStream(logo)) lettermark.Image = new Bitmap(source);
         lettermark.Disposed += (_, _) => lettermark.Image?.Dispose();
         headerGroup.Controls.Add(lettermark);
-        PaletteButton tikTol = new() { Text = "TikTok", AutoSize = false, Width = 116, Height = 42, Font = new(Font.FontFamily, 11, FontStyle.Bold), Margin = new(20, 6, 0, 0), AccessibleName = "Открыть TikTok в браузере" };
-        tikTol.Click += (_, _) =>
+        PaletteButton tikTok = new() { Text = "TikTok", AutoSize = false, Width = 116, Height = 42, Font = new(Font.FontFamily, 11, FontStyle.Bold), Margin = new(20, 6, 0, 0), AccessibleName = "Открыть TikTok в браузере" };
+        tikTok.Click += (_, _) =>
         {
             try { Process.Start(new ProcessStartInfo("https://www.tiktok.com/@sample-creator") { UseShellExecute = true }); }
             catch (Exception exception) { MessageBox.Show("Не удалось открыть ссылку: " + exception.Message, "Calvino", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         };
         using (Stream logo = typeof(MainForm).Assembly.GetManifestResourceStream("Calvino.TikTok.png")!)
-        using (Image source = Image.FromStream(logo)) tikTol.Image = new Bitmap(source);
-        tikTol.Disposed += (_, _) => tikTol.Image?.Dispose();
+        using (Image source = Image.FromStream(logo)) tikTok.Image = new Bitmap(source);
+        tikTok.Disposed += (_, _) => tikTok.Image?.Dispose();
 
-        tikTol.Anchor = AnchorStyles.Left;
-        tikTol.Size = new(140, 52);
-        tikTol.Margin = new(98, 0, 0, 0);
-        TableLayoutPanel tikTolBottom = new() { AutoSize = false, Dock = DockStyle.Fill, Width = 720, Height = 110, ColumnCount = 2, RowCount = 2, Margin = new(0, 32, 0, 0) };
-        tikTolBottom.ColumnStyles.Add(new(SizeType.Absolute, 232));
-        tikTolBottom.ColumnStyles.Add(new(SizeType.Percent, 100));
-        tikTolBottom.RowStyles.Add(new(SizeType.Absolute, 110));
-        tikTolBottom.RowStyles.Add(new(SizeType.Absolute, 0));
+        tikTok.Anchor = AnchorStyles.Left;
+        tikTok.Size = new(140, 52);
+        tikTok.Margin = new(98, 0, 0, 0);
+        TableLayoutPanel tikTokBottom = new() { AutoSize = false, Dock = DockStyle.Fill, Width = 720, Height = 110, ColumnCount = 2, RowCount = 2, Margin = new(0, 32, 0, 0) };
+        tikTokBottom.ColumnStyles.Add(new(SizeType.Absolute, 232));
+        tikTokBottom.ColumnStyles.Add(new(SizeType.Percent, 100));
+        tikTokBottom.RowStyles.Add(new(SizeType.Absolute, 110));
+        tikTokBottom.RowStyles.Add(new(SizeType.Absolute, 0));
         DiscordSupportButton discord = new() { Text = "Открыть Discord", AutoSize = false, Size = new(268, 174), Font = Font, Margin = new(36, 0, 0, 0), AccessibleName = "Открыть Discord поддержки в браузере" };
         using (Stream logo = typeof(MainForm).Assembly.GetManifestResourceStream("Calvino.Discord.png")!)
         using (Image source = Image.FromStream(logo)) discord.Image = new Bitmap(source);
@@ -135,21 +135,21 @@ internal sealed class MainForm : Form
             try { Process.Start(new ProcessStartInfo("https://discord.gg/example-invite") { UseShellExecute = true }); }
             catch (Exception exception) { MessageBox.Show("Не удалось открыть ссылку: " + exception.Message, "Calvino", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         };
-        tikTol.Dispose();
-        tikTolBottom.ColumnStyles[0].Width = 0;
-        tikTolBottom.Controls.Add(discord, 0, 0);
-        tikTolBottom.SetColumnSpan(discord, 2);
-        headerGroup.Controls.Add(tikTolBottom);
+        tikTok.Dispose();
+        tikTokBottom.ColumnStyles[0].Width = 0;
+        tikTokBottom.Controls.Add(discord, 0, 0);
+        tikTokBottom.SetColumnSpan(discord, 2);
+        headerGroup.Controls.Add(tikTokBottom);
         headerLayout.Controls.Add(headerGroup, 0, 0);
         headerLayout.SizeChanged += (_, _) =>
         {
             lettermark.Margin = new(8, 21, 18, 0);
-            tikTolBottom.SuspendLayout();
-            tikTolBottom.Height = 110;
-            tikTolBottom.RowStyles[0].Height = 110;
-            tikTolBottom.RowStyles[1].Height = 0;
+            tikTokBottom.SuspendLayout();
+            tikTokBottom.Height = 110;
+            tikTokBottom.RowStyles[0].Height = 110;
+            tikTokBottom.RowStyles[1].Height = 0;
             discord.Margin = Padding.Empty; discord.Dock = DockStyle.Fill;
-            tikTolBottom.ResumeLayout(true);
+            tikTokBottom.ResumeLayout(true);
         };
         settingsButton.Text = "⚙  Настройки";
         settingsButton.AutoSize = true;
