@@ -627,8 +627,8 @@ internal sealed class MainForm : Form
         TableLayoutPanel item = new() { AutoSize = true, Dock = DockStyle.Top, ColumnCount = 1, Padding = new(14, 3, 14, 3), Margin = new(0, 0, 0, 5), BackColor = GradientTheme.Surface };
         const int sliderRowHeight = 62;
         const int singleRowHeight = 56;
-        bool isImage = slider == brightness || slider == saturation;
-        if (isImage)
+        bool hasHeader = slider == brightness || slider == saturation;
+        if (hasHeader)
         {
             item.Margin = new(0,4,0,1);
             TableLayoutPanel header = new() { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Margin = new(0,0,0,1) };
@@ -638,8 +638,8 @@ internal sealed class MainForm : Form
             block.Click += (_, _) => { if (slider == brightness) { brightness.Value = 100; contrast.Value = 100; } else { saturation.Value = 100; temperature.Value = 6500; } };
             header.Controls.Add(block); item.Controls.Add(header);
         }
-        item.RowCount = isImage ? 2 : 1;
-        if (isImage) item.RowStyles.Add(new(SizeType.AutoSize));
+        item.RowCount = hasHeader ? 2 : 1;
+        if (hasHeader) item.RowStyles.Add(new(SizeType.AutoSize));
         int rowHeight = slider == saturation || slider == temperature ? sliderRowHeight : singleRowHeight;
         item.RowStyles.Add(new(SizeType.Absolute, rowHeight));
         TableLayoutPanel row = new() { Dock = DockStyle.Top, AutoSize = false, Height = rowHeight, MinimumSize = new(0, rowHeight), ColumnCount = 4, RowCount = 1, Margin = Padding.Empty, BackColor = GradientTheme.Surface };
@@ -1355,27 +1355,27 @@ internal sealed class MainForm : Form
         using (MainForm form = new(false, directory))
         {
             form.Show(); Application.DoEvents();
-            TabControl crosshairTabs = form.navigationTabs;
+            TabControl navigationTabs = form.navigationTabs;
             if (form.crosshairEnabled.Visible || form.crosshairEnabled.Parent is not null) throw new Exception("screen crosshair toggle removed");
-            Rectangle tab = crosshairTabs.GetTabRect(2);
+            Rectangle tab = navigationTabs.GetTabRect(2);
             var mouseClick = typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            mouseClick.Invoke(crosshairTabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, tab.Left + 5, tab.Top + 5, 0) });
+            mouseClick.Invoke(navigationTabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, tab.Left + 5, tab.Top + 5, 0) });
             if (form.crosshairEnabled.Checked || form.crosshairController.Count != 0) throw new Exception("tab click enabled overlay");
-            crosshairTabs.SelectedIndex = 2; Application.DoEvents();
+            navigationTabs.SelectedIndex = 2; Application.DoEvents();
             foreach (Control control in form.editorPane.Controls[0].Controls)
                 if (control is Button button && button.Text == "Включить / выключить") throw new Exception("duplicate editor overlay toggle");
             form.topCrosshairButton.PerformClick();
             if (!form.crosshairEnabled.Checked || form.crosshairController.Count != Screen.AllScreens.Length) throw new Exception("overlay toggle button on");
-            mouseClick.Invoke(crosshairTabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, tab.Left + 5, tab.Top + 5, 0) });
+            mouseClick.Invoke(navigationTabs, new object[] { new MouseEventArgs(MouseButtons.Left, 1, tab.Left + 5, tab.Top + 5, 0) });
             if (!form.crosshairEnabled.Checked || form.crosshairController.Count != Screen.AllScreens.Length) throw new Exception("tab click disabled overlay");
             form.topCrosshairButton.PerformClick();
             if (form.crosshairEnabled.Checked || form.crosshairController.Count != 0) throw new Exception("overlay toggle button off");
             form.crosshairShape.SelectedIndex = 1;
             form.crosshairSize.Value = 40;
-            var wheel = typeof(BlueNumber).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            wheel.Invoke(form.crosshairSize, new object[] { new MouseEventArgs(MouseButtons.Left,1,form.crosshairSize.Width-10,5,0) });
+            var mouseDown = typeof(BlueNumber).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            mouseDown.Invoke(form.crosshairSize, new object[] { new MouseEventArgs(MouseButtons.Left,1,form.crosshairSize.Width-10,5,0) });
             if (form.crosshairSize.Value != 41) throw new Exception("custom number up arrow");
-            wheel.Invoke(form.crosshairSize, new object[] { new MouseEventArgs(MouseButtons.Left,1,form.crosshairSize.Width-10,form.crosshairSize.Height-5,0) });
+            mouseDown.Invoke(form.crosshairSize, new object[] { new MouseEventArgs(MouseButtons.Left,1,form.crosshairSize.Width-10,form.crosshairSize.Height-5,0) });
             if (form.crosshairSize.Value != 40) throw new Exception("custom number down arrow");
             TextBox field = (TextBox)form.crosshairSize.Controls[0];
             field.Text = "100";
@@ -1401,7 +1401,7 @@ internal sealed class MainForm : Form
             form.crosshairShape.SelectedIndex = 1;
             form.ApplyCrosshairDraft();
             if (CrosshairSettings.Load(path).Shape != 1 || CrosshairSettings.Load(path).Size != 40) throw new Exception("crosshair UI persistence");
-            crosshairTabs.SelectedIndex = 2; Application.DoEvents();
+            navigationTabs.SelectedIndex = 2; Application.DoEvents();
             using (Bitmap top = new(form.Width, form.Height))
             {
                 form.DrawToBitmap(top, new(Point.Empty, top.Size));
