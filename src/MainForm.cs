@@ -1500,7 +1500,7 @@ internal sealed class MainForm : Form
     private void CrosshairDraftChanged()
     {
         if(loadingCrosshair) return;
-        crosshairDraft.Shape=crosshairShape.SelectedIndex;crosshairDraft.Size=(int)crosshairSize.Value;crosshairDraft.Thickness=(int)crosshairThickness.Value;crosshairDraft.Gap=(int)crosshairGap.Value;crosshairDraft.Opacity=(int)crosshairOpacity.Value;
+        crosshairDraft.Shape=crosshairShape.SelectedIndex;crosshairDraft.Size=crosshairSize.Value;crosshairDraft.Thickness=crosshairThickness.Value;crosshairDraft.Gap=crosshairGap.Value;crosshairDraft.Opacity=crosshairOpacity.Value;
         crosshairGap.Enabled=crosshairDraft.Shape==3;
         draftStatus.Text="Изменения не применены.";crosshairPreview.Invalidate();
         UpdateCrosshairEditorAppearance();
