@@ -491,7 +491,7 @@ internal sealed class MainForm : Form
         button.UseVisualStyleBackColor = false;
         Bitmap icon = new(40,40);
         using (Graphics graphics = Graphics.FromImage(icon))
-        using (Pen pen = new(Color.FromArgb(76,222,211), 2.5F))
+        using (Pen pen = new(GradientTheme.Accent, 2.5F))
         {
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             if (crosshair)
