@@ -38,8 +38,8 @@ namespace ObleTix
             base.OnPaint(e);
             // The image box is 40 by 44 pixels at x=7, centred vertically: for a 60-pixel-high
             // button the top is (60-44)/2 = 8.
-            Rectangle source = new Rectangle(7, (Height - 44) / 2, 40, 44);
-            e.Graphics.DrawImage(sticker, source);
+            Rectangle imageBox = new Rectangle(7, (Height - 44) / 2, 40, 44);
+            e.Graphics.DrawImage(sticker, imageBox);
             // The caption area starts at x=49, just right of the image, and leaves 4 pixels at the
             // right edge; Math.Max keeps the width at 1 or more when the button is narrower than
             // 53 pixels.
